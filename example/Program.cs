@@ -1,0 +1,1 @@
+System.Console.Write(Exporter.ExportClass.ExportToXML(true));
