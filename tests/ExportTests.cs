@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Loader;
 using Exporter;
 using Xunit;
 
@@ -52,5 +53,33 @@ public class ExportTests
         var xml = ExportClass.ExportToXML(true);
         Assert.Contains("<value>41.0</value>", xml);
         Assert.DoesNotContain("k10temp", xml);
+    }
+
+    private static string ExportWithConfig(string config)
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var copy = Path.Combine(folder, "Exporter.dll");
+        File.Copy(typeof(ExportClass).Assembly.Location, copy);
+        File.WriteAllText(Path.Combine(folder, "Exporter.config"), config);
+        var exporter = new AssemblyLoadContext(null).LoadFromAssemblyPath(copy).GetType("Exporter.ExportClass");
+        return (string)exporter.GetMethod("ExportToXML").Invoke(null, new object[] { true });
+    }
+
+    [Fact]
+    public void ConfigTurnsGroupsOnAndOff()
+    {
+        Chip(Machine(), "hwmon0", "BAT0", "in0_input", "12000");
+        var xml = ExportWithConfig("<config><memory>false</memory><battery>true</battery></config>");
+        Assert.Contains("<name>BAT0</name><type>Battery</type>", xml);
+        Assert.DoesNotContain("Memory", xml);
+    }
+
+    [Fact]
+    public void ConfigValueThatDoesNotParseEndsReading()
+    {
+        Chip(Machine(), "hwmon0", "BAT0", "in0_input", "12000");
+        var xml = ExportWithConfig("<config><battery>true</battery><cpu>no</cpu><motherboard>false</motherboard></config>");
+        Assert.Contains("BAT0", xml);
+        Assert.Contains("Motherboard", xml);
     }
 }

@@ -79,15 +79,9 @@ namespace LibreHardwareMonitor.Hardware
 
     public class Computer : IComputer
     {
-        private static readonly Dictionary<string, HardwareType> ChipGroups = new Dictionary<string, HardwareType>
-        {
-            { "coretemp", HardwareType.Cpu }, { "k10temp", HardwareType.Cpu },
-            { "amdgpu", HardwareType.Gpu }, { "nouveau", HardwareType.Gpu },
-            { "nvme", HardwareType.Storage }, { "drivetemp", HardwareType.Storage },
-            { "igb", HardwareType.Network }, { "ixgbe", HardwareType.Network },
-            { "corsaircpro", HardwareType.Controller }, { "nzxtsmart2", HardwareType.Controller },
-            { "corsairpsu", HardwareType.Psu }, { "BAT0", HardwareType.Battery }, { "BAT1", HardwareType.Battery }
-        };
+        // Indexed by HardwareType: the chip names of each group; other chips are SuperIO.
+        private static readonly string[] ChipGroups =
+            { "", "coretemp k10temp", "", "amdgpu nouveau", "corsaircpro nzxtsmart2", "nvme drivetemp", "igb ixgbe", "corsairpsu", "BAT0 BAT1" };
 
         // Indexed by SensorType: the file prefix of each kind and what its value is divided by.
         private static readonly string[] Kinds = { "in", "curr", "power", "temp", "fan" };
@@ -126,9 +120,8 @@ namespace LibreHardwareMonitor.Hardware
             foreach (var chip in (Directory.Exists(hwmon) ? Directory.GetDirectories(hwmon) : new string[0]).OrderBy(c => c, StringComparer.Ordinal))
             {
                 var name = ReadText(Path.Combine(chip, "name"));
-                HardwareType type;
-                if (!ChipGroups.TryGetValue(name, out type))
-                    type = HardwareType.SuperIO;
+                var group = Array.FindIndex(ChipGroups, names => names.Split(' ').Contains(name));
+                var type = group < 0 ? HardwareType.SuperIO : (HardwareType)group;
                 if (!enabled[(int)type])
                     continue;
                 var id = "/hwmon/" + Path.GetFileName(chip);
